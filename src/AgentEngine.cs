@@ -55,7 +55,7 @@ public sealed class AgentEngine : IDisposable
     public string BootId { get; } = Guid.NewGuid().ToString();
     public bool Enabled { get; private set; } = true;
     public string AgentId => store.State.AgentId;
-    public CloudStatus Cloud { get; set; } = new();
+    public CloudStatus? Cloud { get; set; }
     public ActivitySnapshot Activity => store.Activity.Snapshot(clock.GetUtcNow(), Environment.TickCount64);
     public AdapterInfo? Adapter { get; private set; }
     /// <summary>

@@ -17,6 +17,11 @@ using System.Text.RegularExpressions;
 
 namespace WakeAgent;
 public sealed record CloudAccess(string Url, string AgentId, string Token, string Key);
+/// <summary>
+/// One phone's access to the relay: the raw reader token, whose hash goes to the relay, and the
+/// Base64 AES-256 key that encrypts its status.
+/// </summary>
+public sealed record CloudGrant(string Token, string Key);
 public sealed class CloudSettings
 {
     public bool Enabled { get; set; }
@@ -33,10 +38,24 @@ public sealed class CloudSettings
 }
 public sealed class CloudStatus : IDisposable
 {
-    public const string Url = "https://wake-relay.example";
+    /// <summary>
+    /// The environment variable WAKE_RELAY_URL points the agent at another relay.
+    /// </summary>
+    public static string Url => Environment.GetEnvironmentVariable("WAKE_RELAY_URL") ?? "https://wake-relay.example";
     readonly object gate = new(); readonly string path; readonly AgentEngine engine; readonly HttpClient http = new();
     readonly CancellationTokenSource lifetime = new(); readonly CloudSettings settings; readonly bool legacyRegistration;
     Task? worker;
+    /// <summary>
+    /// Loads the settings that Save wrote, or starts new ones. Grants on a PC that is not
+    /// registered come from uploads made before invitations existed, so the relay already knows
+    /// its writer.
+    /// </summary>
+    public CloudStatus(string directory, AgentEngine engine)
+    {
+        this.engine = engine; path = Path.Combine(directory, "cloud.dat");
+        settings = File.Exists(path) ? JsonSerializer.Deserialize<CloudSettings>(ProtectedData.Unprotect(File.ReadAllBytes(path), null, DataProtectionScope.CurrentUser), Wire.Json) ?? throw new InvalidDataException("Invalid cloud settings.") : new();
+        legacyRegistration = !settings.Registered && settings.Grants.Count > 0;
+    }
     public string Message { get; private set; } = "Preparing cloud status";
     public bool Enabled { get { lock (gate) return settings.Enabled; } }
     public bool Enrolled { get { lock (gate) return settings.Registered; } }
