@@ -12,8 +12,8 @@ namespace WakeAgent;
 public sealed class WindowsPowerActions : IPowerActions
 {
     [DllImport("user32.dll", SetLastError = true)] static extern bool LockWorkStation();
-    [DllImport("powrprof.dll", SetLastError = true)] static extern bool SetSuspendState(bool hibernate, bool force, bool disableWakeEvent);
-    [DllImport("powrprof.dll")] static extern bool IsPwrHibernateAllowed();
+    [DllImport("powrprof.dll", SetLastError = true)] [return: MarshalAs(UnmanagedType.U1)] static extern bool SetSuspendState(bool hibernate, bool force, bool disableWakeEvent);
+    [DllImport("powrprof.dll")] [return: MarshalAs(UnmanagedType.U1)] static extern bool IsPwrHibernateAllowed();
 
     public string[] Capabilities { get; } = Wire.Actions.Where(a => a != "hibernate" || IsPwrHibernateAllowed()).ToArray();
 
