@@ -90,12 +90,17 @@ static class Installer
         // command line.
         var encoded = Convert.ToBase64String(System.Text.Encoding.Unicode.GetBytes(command));
         // The runas verb needs UseShellExecute. Declining the elevation prompt makes Process.Start
-        // throw, and that reaches the caller's catch.
+        // throw with ERROR_CANCELLED (1223); process then stays null, which counts as a failed
+        // change below, and the caller's other steps still run.
         var start = new ProcessStartInfo("powershell.exe", "-NoProfile -NonInteractive -EncodedCommand " + encoded) { UseShellExecute = true, Verb = "runas", WindowStyle = ProcessWindowStyle.Hidden };
-        using var process = Process.Start(start);
-        process?.WaitForExit();
-        // A null process yields a null ExitCode, which also counts as failure here.
-        if (process?.ExitCode != 0) MessageBox.Show("The firewall change did not complete. The app is installed; LAN pairing may be blocked.", "Wake Agent");
+        Process? process = null;
+        try { process = Process.Start(start); } catch (System.ComponentModel.Win32Exception ex) when (ex.NativeErrorCode == 1223) { }
+        using (process)
+        {
+            process?.WaitForExit();
+            // A null process yields a null ExitCode, which also counts as failure here.
+            if (process?.ExitCode != 0) MessageBox.Show("The firewall change did not complete." + (add ? " The app is installed; LAN pairing may be blocked." : ""), "Wake Agent");
+        }
     }
     public static void Uninstall()
     {
