@@ -7,7 +7,6 @@
  * cancelled first. SelectAdapter must run before pairing or commands, since EnsureAvailable
  * rejects everything while Adapter is null.
  */
-using System.Net.NetworkInformation;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 

@@ -6,12 +6,8 @@
  * recovery hash, then uploads one AES-GCM blob per paired client. Access gives a phone its grant
  * only after registration, and Dispose stops the loop and waits for it.
  */
-using System.Diagnostics;
-using System.IO;
 using System.Net.Http.Json;
 using System.Security.Cryptography;
-using System.Security.AccessControl;
-using System.Security.Principal;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 

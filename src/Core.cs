@@ -5,30 +5,10 @@
  * narrows the addresses through Filter. The cache fields are shared statics guarded by one lock,
  * so concurrent callers never start overlapping queries.
  */
-using System;
 using System.Buffers.Binary;
-using System.Collections.Concurrent;
-using System.Collections;
-using System.Collections.Generic;
-using System.IO.Compression;
-using System.Linq;
 using System.Management;
 using System.Net;
 using System.Net.NetworkInformation;
-using System.Net.Sockets;
-using System.Runtime.InteropServices;
-using System.Security.AccessControl;
-using System.Security.Cryptography;
-using System.Security.Principal;
-using System.Text.Encodings.Web;
-using System.Text.Json;
-using System.Text.Json.Nodes;
-using System.Text.Json.Serialization;
-using System.Threading.RateLimiting;
-using Microsoft.AspNetCore.Http.Features;
-using Microsoft.AspNetCore.Server.Kestrel.Core;
-using Microsoft.Win32;
-using QRCoder;
 
 namespace WakeAgent;
 

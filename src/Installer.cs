@@ -6,7 +6,6 @@
  * methods report errors in a message box instead of throwing.
  */
 using System.Diagnostics;
-using System.IO;
 using System.Security.Principal;
 using Microsoft.Win32;
 
