@@ -106,7 +106,7 @@ public sealed class AgentEngine : IDisposable
     /// Actions are validated even when rejecting. Because of TrySetResult only the first decision
     /// counts, and with nothing pending the call does nothing.
     /// </summary>
-    public void DecidePair(bool approve, string[] actions) { lock (gate) { if (actions.Any(a => !Wire.Actions.Contains(a))) throw new ArgumentException("Invalid action."); var p = pendingPair; p?.Decision.TrySetResult(approve ? actions.Distinct().ToArray() : null); } }
+    public void DecidePair(bool approve, string[] actions) { lock (gate) { if (actions.Any(a => !Wire.Actions.Contains(a))) throw new ArgumentException("Invalid action."); pendingPair?.Decision.TrySetResult(approve ? actions.Distinct().ToArray() : null); } }
 
     /// <summary>
     /// The polling form of Pair. The first call starts pairing and returns null; repeats of a
@@ -202,12 +202,12 @@ public sealed class AgentEngine : IDisposable
                 var authorityNotAfter = new DateTimeOffset(Certificate.NotAfter.ToUniversalTime());
                 if (notAfter > authorityNotAfter) notAfter = authorityNotAfter;
                 using var issued = signed.Create(Certificate, notBefore, notAfter, RandomNumberGenerator.GetBytes(16));
-                var issued64 = Convert.ToBase64String(issued.RawData);
+                var issuedBase64 = Convert.ToBase64String(issued.RawData);
                 // The client id is the SHA-256 thumbprint of the issued certificate, the same
                 // value Authenticate computes.
-                var client = new ClientRecord(issued.GetCertHashString(HashAlgorithmName.SHA256), pending.Name, issued64, actions, clock.GetUtcNow());
+                var client = new ClientRecord(issued.GetCertHashString(HashAlgorithmName.SHA256), pending.Name, issuedBase64, actions, clock.GetUtcNow());
                 store.State.Clients.Add(client); store.Save(); store.Audit(client.Id, "pair", "approved", null, "local-pc");
-                return new(issued64, Device(client.Id));
+                return new(issuedBase64, Device(client.Id));
             }
         }
         catch (TimeoutException) { throw new AgentException(408, resumable ? "Pairing expired. Create a new invitation on the PC." : "Approve pairing on the PC within 90 seconds."); }
@@ -328,7 +328,7 @@ public sealed class AgentEngine : IDisposable
             {
                 var command = store.State.Commands.FirstOrDefault(c => c.Id == id);
                 // AgentException messages are kept; any other error gets a generic message.
-                if (command is not null) Replace(command with { State = "failed", Error = ex is AgentException operation ? operation.Message : "Windows could not perform this action. Check the PC and its power settings." });
+                if (command is not null) Replace(command with { State = "failed", Error = ex is AgentException agentError ? agentError.Message : "Windows could not perform this action. Check the PC and its power settings." });
             }
         }
     }

@@ -42,7 +42,7 @@ public sealed record NeighborHints(string[] Addresses, bool Available);
 public static class NeighborSnapshot
 {
     private static readonly object gate = new();
-    private static string cachedAdapter = "";
+    private static string cachedKey = "";
     private static NeighborHints cached = new([], false);
     private static DateTime expires;
 
@@ -70,11 +70,11 @@ public static class NeighborSnapshot
             var key = $"{adapter.Id}:{adapter.Address}/{adapter.PrefixLength}";
             // The key changes whenever the adapter id, address or prefix changes, which forces a
             // fresh query.
-            if (key == cachedAdapter && DateTime.UtcNow < expires) return cached;
+            if (key == cachedKey && DateTime.UtcNow < expires) return cached;
             // Failed reads are cached too, so a broken query runs again at most once every 30
             // seconds.
             cached = ReadCurrent(adapter);
-            cachedAdapter = key; expires = DateTime.UtcNow.AddSeconds(30);
+            cachedKey = key; expires = DateTime.UtcNow.AddSeconds(30);
             return cached;
         }
     }
@@ -87,11 +87,11 @@ public static class NeighborSnapshot
                 .FirstOrDefault(n => n.Id == adapter.Id)?.GetIPProperties().GetIPv4Properties()?.Index;
             // Without an IPv4 interface index for the adapter, the result is marked unavailable.
             if (index is null) return new([], false);
-            using var values = new ManagementObjectSearcher(
+            using var searcher = new ManagementObjectSearcher(
                 "root\\StandardCimv2",
                 $"SELECT IPAddress, LinkLayerAddress FROM MSFT_NetNeighbor WHERE InterfaceIndex = {index.Value} AND AddressFamily = 2");
-            values.Options.Timeout = TimeSpan.FromSeconds(2);
-            using var collection = values.Get();
+            searcher.Options.Timeout = TimeSpan.FromSeconds(2);
+            using var collection = searcher.Get();
             var found = new List<string>();
             foreach (ManagementObject item in collection)
             {

@@ -244,25 +244,25 @@ public sealed class MainForm : Form
         adapterOptions = networkAdapters().ToArray();
         adapters.Items.Clear();
         foreach (var adapter in adapterOptions) adapters.Items.Add(adapter.Name + " · " + adapter.Address);
-        var saved = AdapterStartup.Choose(adapterOptions, engine.SavedAdapterId);
+        var automaticChoice = AdapterStartup.Choose(adapterOptions, engine.SavedAdapterId);
         var retained = Array.FindIndex(adapterOptions, a => selected is not null && a.Id == selected.Id && a.Address == selected.Address);
-        adapters.SelectedIndex = retained >= 0 ? retained : saved == null ? -1 : Array.IndexOf(adapterOptions, saved);
+        adapters.SelectedIndex = retained >= 0 ? retained : automaticChoice == null ? -1 : Array.IndexOf(adapterOptions, automaticChoice);
         // The network picker shows only while no server runs, and the pause button only while one
         // does.
         networkSetup.Visible = server == null; pauseButton.Visible = server != null;
         // Startup text is written only before the first start attempt. The four cases are: no
         // adapters, an automatic choice exists, a saved id with no usable choice, and no saved id
         // at all.
-        if (server == null && startupPending) status.Text = adapterOptions.Length == 0 ? "Waiting for a private home or work network. Wake will connect when it is available." : saved != null ? "Connecting to your private network…" : engine.SavedAdapterId != null ? "Your saved network is unavailable or has multiple addresses. Choose a network below to connect." : "Choose your home or work network below. Wake could not identify one physical network to use automatically.";
+        if (server == null && startupPending) status.Text = adapterOptions.Length == 0 ? "Waiting for a private home or work network. Wake will connect when it is available." : automaticChoice != null ? "Connecting to your private network…" : engine.SavedAdapterId != null ? "Your saved network is unavailable or has multiple addresses. Choose a network below to connect." : "Choose your home or work network below. Wake could not identify one physical network to use automatically.";
     }
     private async Task TryAutoStart()
     {
         if (!startupPending || changing || server != null) return;
-        var saved = AdapterStartup.Choose(adapterOptions, engine.SavedAdapterId);
-        if (saved is null) return;
+        var automaticChoice = AdapterStartup.Choose(adapterOptions, engine.SavedAdapterId);
+        if (automaticChoice is null) return;
         // StartSelected reads the combo index, so the automatic choice must be selected in the
         // combo first.
-        adapters.SelectedIndex = Array.IndexOf(adapterOptions, saved);
+        adapters.SelectedIndex = Array.IndexOf(adapterOptions, automaticChoice);
         await StartSelected();
     }
     private async Task OpenPairing()
@@ -322,10 +322,10 @@ public sealed class MainForm : Form
         var invite = engine.Invite();
         // The invite's ExpiresAt is read as Unix seconds.
         inviteUntil = DateTimeOffset.FromUnixTimeSeconds(invite.ExpiresAt);
-        var inviteBytes = JsonSerializer.Serialize(invite, Wire.Json);
+        var inviteJson = JsonSerializer.Serialize(invite, Wire.Json);
         // Base64url without padding: standard Base64 with '=' trimmed, '+' made '-' and '/' made
         // '_'. For example the single byte "a" gives "YQ==", which becomes "YQ".
-        var encoded = Convert.ToBase64String(Encoding.UTF8.GetBytes(inviteBytes)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+        var encoded = Convert.ToBase64String(Encoding.UTF8.GetBytes(inviteJson)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
         invitation.Text = "wake://agent/pair?invite=" + encoded;
         using var generator = new QRCoder.QRCodeGenerator();
         // The QR code encodes the full link with error correction level M; GetGraphic(6) renders
